@@ -54,6 +54,81 @@ namespace proga
 		private Timer timer2;
 		private TextBox textBox2;
 		private Button button3;
+		public Form1()
+		{
+			byte* mem;
+			general* g;
+			byte[] bytes;
+			string[] parts;
+			global::System.Collections.Specialized.NameValueCollection settings;
+			InitializeComponent();
+			base.Closing += Form1_Cancel;
+			// One zeroed native block: ft, systime, oldsystime, starttime, time, restime (16 bytes
+			// each), then sb (160), gen (128) and g, the encoded header (128).
+			mem = (byte*) Marshal.AllocHGlobal(512);
+			Marshal.Copy(new byte[512], 0, (IntPtr) mem, 512);
+			ft = (_SYSTEMTIME*) mem;
+			systime = (_SYSTEMTIME*) (mem + 16);
+			oldsystime = (_SYSTEMTIME*) (mem + 32);
+			starttime = (_SYSTEMTIME*) (mem + 48);
+			time = (_SYSTEMTIME*) (mem + 64);
+			restime = (_SYSTEMTIME*) (mem + 80);
+			sb = (binfile*) (mem + 96);
+			gen = (general*) (mem + 256);
+			g = (general*) (mem + 384);
+			settings = global::System.Configuration.ConfigurationManager.AppSettings;
+			gamername = settings["GamerName"];
+			turnir = settings["Turnir"];
+			parts = settings["Date"].Split('.');
+			tday = global::System.Convert.ToInt32(parts[0]);
+			tmes = global::System.Convert.ToInt32(parts[1]);
+			tyear = global::System.Convert.ToInt32(parts[2]);
+			parts = settings["Duration"].Split(':');
+			tsh = global::System.Convert.ToInt32(parts[0]);
+			tsm = global::System.Convert.ToInt32(parts[1]);
+			tss = global::System.Convert.ToInt32(parts[2]);
+			fileName = settings["GameFile"];
+			path = Path.GetDirectoryName(fileName);
+			filename = Path.GetFileName(fileName);
+			Module1.GetLocalTime(starttime);
+			pris(oldsystime, starttime);
+			// The header: tournament, start time and server time, then the encoded copy is written.
+			*(int*)((byte*)gen + 4) = tday;
+			*(int*)((byte*)gen + 8) = tmes;
+			*(int*)((byte*)gen + 12) = tyear;
+			*(int*)((byte*)gen + 16) = tsh * 3600 + tsm * 60 + tss;
+			*(int*)((byte*)gen + 20) = *(ushort*)starttime;
+			*(int*)((byte*)gen + 24) = *(ushort*)((byte*)starttime + 2);
+			*(int*)((byte*)gen + 28) = *(ushort*)((byte*)starttime + 6);
+			*(int*)((byte*)gen + 32) = *(ushort*)((byte*)starttime + 8);
+			*(int*)((byte*)gen + 36) = *(ushort*)((byte*)starttime + 10);
+			*(int*)((byte*)gen + 40) = *(ushort*)((byte*)starttime + 12);
+			*(int*)((byte*)gen + 44) = *(ushort*)((byte*)ft + 8);
+			*(int*)((byte*)gen + 48) = *(ushort*)((byte*)ft + 10);
+			*(int*)((byte*)gen + 52) = *(ushort*)((byte*)ft + 12);
+			ansi(gamername, (byte*)gen + 56, 30);
+			ansi(turnir, (byte*)gen + 87, 30);
+			shifgen(g);
+			fs = new FileStream(settings["ResultFile"], FileMode.Create, FileAccess.Write, FileShare.Read);
+			bytes = new byte[128];
+			Marshal.Copy((IntPtr) g, bytes, 0, 128);
+			fs.Write(bytes, 0, 128);
+			fs.Flush();
+			run();
+			tstart = Module1.GetTickCount();
+			timer1_Tick(this, global::System.EventArgs.Empty);
+			timer1.Enabled = true;
+			timer2.Enabled = true;
+		}
+		/// <summary>
+		/// Copies at most max ANSI bytes of s to a zeroed field, which keeps it zero terminated.
+		/// </summary>
+		private static void ansi(string s, byte* to, int max)
+		{
+			byte[] bytes;
+			bytes = global::System.Text.Encoding.Default.GetBytes(s);
+			Marshal.Copy(bytes, 0, (IntPtr) to, Math.Min(bytes.Length, max));
+		}
 		/// <summary>
 		/// Must run after path and filename are set, since the watcher copies them when it is
 		/// created. It always returns 0.
@@ -63,8 +138,9 @@ namespace proga
 			watcher = new FileSystemWatcher();
 			watcher.Path = path;
 			// Watches only the game file through Filter. Created shares the change handler, so
-			// recreating the file counts as a write.
-			watcher.NotifyFilter = (global::System.IO.NotifyFilters) (global::System.IO.NotifyFilters.FileName | global::System.IO.NotifyFilters.DirectoryName | global::System.IO.NotifyFilters.LastWrite | global::System.IO.NotifyFilters.LastAccess);
+			// recreating the file counts as a write. LastAccess stays out: under Mono any read of
+			// the file, readfile's own included, would raise Changed.
+			watcher.NotifyFilter = (global::System.IO.NotifyFilters) (global::System.IO.NotifyFilters.FileName | global::System.IO.NotifyFilters.DirectoryName | global::System.IO.NotifyFilters.LastWrite);
 			watcher.Filter = filename;
 			watcher.Changed += OnChanged;
 			watcher.Created += OnChanged;
@@ -193,14 +269,14 @@ namespace proga
 			}
 			if (red != 0) 
 			{
+				// Clearing red before the read means a change that arrives during readfile sets it
+				// again and is read on the next tick.
+				red = 0;
 				readfile();
 				textBox1.Text = textBox1.Text + str;
 				textBox1.SelectionStart = textBox1.Text.Length;
 				textBox1.ScrollToCaret();
 				textBox1.Refresh();
-				// Clearing red only after the text is appended means a change that arrives during
-				// readfile sets it again and is read on the next tick.
-				red = 0;
 			}
 			textBox1.Text = textBox1.Text + strwar;
 			strwar = "";
@@ -236,6 +312,72 @@ namespace proga
 				timer2.Enabled = false;
 			}
 			textBox2.Text = textBox2.Text + "Всего поймано:" + cnt.ToString() + Environment.NewLine + "Общий вес: " + mas.ToString() + Environment.NewLine + Environment.NewLine + "Общее время в игре: " + (*(ushort*)((byte*)time + 8)).ToString() + ":" + (*(ushort*)((byte*)time + 10)).ToString() + ":" + (*(ushort*)((byte*)time + 12)).ToString();
+		}
+		/// <summary>
+		/// Reads the lines added to the game file since the last call (p counts the lines read).
+		/// Each catch goes into str as a line of the upper box and into fs as an encoded record.
+		/// </summary>
+		private void readfile()
+		{
+			string line;
+			string[] f;
+			string[] gt;
+			byte[] bytes;
+			int n;
+			int weight;
+			str = "";
+			Module1.GetLocalTime(systime);
+			// Opened shared and closed again, so the game can go on writing.
+			sr = new StreamReader(new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+			for (n = 0; (line = sr.ReadLine()) != null; n++) 
+			{
+				// name;weight;bait;base;location;number;hh:mm;depth, anything else is not a catch.
+				f = line.Split(';');
+				if (n < p || f.Length != 8) 
+				{
+					continue;
+				}
+				gt = f[6].Split(':');
+				weight = global::System.Convert.ToInt32(f[1]);
+				Marshal.Copy(new byte[160], 0, (IntPtr) sb, 160);
+				ansi(f[0], (byte*)sb + 1, 29);
+				ansi(f[2], (byte*)sb + 40, 29);
+				ansi(f[3], (byte*)sb + 70, 29);
+				ansi(f[4], (byte*)sb + 100, 29);
+				*(double*)((byte*)sb + 32) = weight;
+				*(int*)((byte*)sb + 132) = global::System.Convert.ToInt32(f[5]);
+				*(int*)((byte*)sb + 136) = global::System.Convert.ToInt32(f[7]);
+				*(int*)((byte*)sb + 140) = global::System.Convert.ToInt32(gt[0]);
+				*(int*)((byte*)sb + 144) = global::System.Convert.ToInt32(gt[1]);
+				*(int*)((byte*)sb + 148) = *(ushort*)((byte*)systime + 8);
+				*(int*)((byte*)sb + 152) = *(ushort*)((byte*)systime + 10);
+				str = str + f[0] + ":" + weight.ToString() + ":" + f[2] + ":" + f[3] + ":" + f[4] + ":" + (*(int*)((byte*)sb + 132)).ToString() + ":" + (*(int*)((byte*)sb + 140)).ToString() + "-" + (*(int*)((byte*)sb + 144)).ToString() + ":" + (*(int*)((byte*)sb + 136)).ToString() + ":" + (*(int*)((byte*)sb + 148)).ToString() + "-" + (*(int*)((byte*)sb + 152)).ToString() + Environment.NewLine;
+				cnt = cnt + 1;
+				mas = mas + weight;
+				shif();
+				bytes = new byte[160];
+				Marshal.Copy((IntPtr) sb, bytes, 0, 160);
+				fs.Write(bytes, 0, 160);
+				fs.Flush();
+			}
+			p = n;
+			sr.Close();
+		}
+		/// <summary>
+		/// Watches the system clock: a change other than the clock running on by up to a minute
+		/// adds a warning.
+		/// </summary>
+		private void timer2_Tick(object sender, global::System.EventArgs e)
+		{
+			Module1.GetLocalTime(systime);
+			if (srdat(systime, oldsystime) == 0) 
+			{
+				if (minus(systime, oldsystime, restime) == 0) 
+				{
+					strwar = strwar + "Системное время было изменено:" + (*(ushort*)((byte*)systime + 8)).ToString() + "-" + (*(ushort*)((byte*)systime + 10)).ToString() + Environment.NewLine;
+				}
+				pris(oldsystime, systime);
+			}
 		}
 		/// <summary>
 		/// Returns 1 only when day, month, year, hour, minute and second all match. Day of week and
