@@ -90,7 +90,22 @@ namespace proga
 			fileName = settings["GameFile"];
 			path = Path.GetDirectoryName(fileName);
 			filename = Path.GetFileName(fileName);
+			// The clock check: the system time must be within a minute of the time server's.
 			Module1.GetLocalTime(starttime);
+			if (GetTime(ft) == 1) 
+			{
+				// A failed GetTime may have written part of ft; the header then holds 0.
+				Marshal.Copy(new byte[16], 0, (IntPtr) ft, 16);
+				strwar = strwar + "Нет связи с сервером времени:" + (*(ushort*)((byte*)starttime + 8)).ToString() + "-" + (*(ushort*)((byte*)starttime + 10)).ToString() + Environment.NewLine;
+			}
+			else 
+			{
+				Module1.GetLocalTime(systime);
+				if (minus(systime, ft, restime) == 0 && minus(ft, systime, restime) == 0) 
+				{
+					strwar = strwar + "Системное время не совпадает с временем сервера:" + (*(ushort*)((byte*)systime + 8)).ToString() + "-" + (*(ushort*)((byte*)systime + 10)).ToString() + Environment.NewLine;
+				}
+			}
 			pris(oldsystime, starttime);
 			// The header: tournament, start time and server time, then the encoded copy is written.
 			*(int*)((byte*)gen + 4) = tday;
@@ -658,7 +673,7 @@ namespace proga
 			charSeparators2 = charSeparators1 = null;
 			try
 			{
-				tcpClient = new System.Net.Sockets.TcpClient("132.163.4.102", 13);
+				tcpClient = new System.Net.Sockets.TcpClient(global::System.Configuration.ConfigurationManager.AppSettings["TimeServer"], 13);
 				strReader = new StreamReader(tcpClient.GetStream());
 				tmp = strReader.ReadToEnd();
 				charSeparators1 = new char[] { ' ' };

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -95,6 +97,38 @@ namespace GalbeNo.Tests
 				Assert.Equal(128 + 2 * 160, result.Length);
 				Assert.DoesNotContain("Озеро", Encoding.Default.GetString(result));
 			});
+		}
+
+		[Fact]
+		public void ClockCheckWarnsWithoutTheTimeServerOrWhenTheClockIsOff()
+		{
+			Run(() =>
+			{
+				Start();
+				Assert.Equal("", Text("textBox1"));
+			});
+			Run(() =>
+			{
+				Start();
+				Assert.Matches("^Нет связи с сервером времени:\\d+-\\d+\r?\n$", Text("textBox1"));
+			}, "TimeServer", "127.0.0.2");
+			// A server two hours off the system clock.
+			TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.3"), 13);
+			listener.Start();
+			listener.BeginAcceptTcpClient(result =>
+			{
+				using (TcpClient client = listener.EndAcceptTcpClient(result))
+				{
+					byte[] answer = Encoding.ASCII.GetBytes(DateTime.UtcNow.AddHours(2).ToString("61387 yy-MM-dd HH:mm:ss 00 0 0 0.0 UTC(NIST) *\n"));
+					client.GetStream().Write(answer, 0, answer.Length);
+				}
+			}, null);
+			Run(() =>
+			{
+				Start();
+				Assert.Matches("^Системное время не совпадает с временем сервера:\\d+-\\d+\r?\n$", Text("textBox1"));
+			}, "TimeServer", "127.0.0.3");
+			listener.Stop();
 		}
 	}
 }
