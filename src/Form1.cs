@@ -502,7 +502,6 @@ namespace proga
 		}
 		private void button3_Click(object sender, global::System.EventArgs e)
 		{
-			Type t;
 			object objAppl;
 			object[] visibleArgs;
 			object objBooks;
@@ -521,8 +520,8 @@ namespace proga
 			int i;
 			int minutes;
 			uint i1;
-			t = Type.GetTypeFromProgID("Excel.Application");
-			objAppl = Activator.CreateInstance(t);
+			// Starts Excel on Windows; under Mono it finds a class with this ProgId beside the program.
+			objAppl = global::Microsoft.VisualBasic.Interaction.CreateObject("Excel.Application", "");
 			visibleArgs = new object[] { 1 };
 			objBooks = objAppl.GetType().InvokeMember("Workbooks", BindingFlags.GetProperty, null, objAppl, null);
 			objBook = objBooks.GetType().InvokeMember("Add", BindingFlags.InvokeMethod, null, objBooks, null);
@@ -609,9 +608,12 @@ namespace proga
 			// Excel is shown only after all cells are filled. Releasing the application object
 			// leaves Excel open for the user.
 			objAppl.GetType().InvokeMember("Visible", BindingFlags.SetProperty, null, objAppl, visibleArgs);
-			// Only the application object is released. The workbook, sheet and range objects are
-			// left to the runtime.
-			Marshal.ReleaseComObject(objAppl);
+			// Only the application object is released, and only when it is a COM object. The
+			// workbook, sheet and range objects are left to the runtime.
+			if (Marshal.IsComObject(objAppl)) 
+			{
+				Marshal.ReleaseComObject(objAppl);
+			}
 		}
 		private static void SetCell(object objSheet, string address, object value)
 		{

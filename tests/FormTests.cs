@@ -58,8 +58,10 @@ namespace GalbeNo.Tests
 			}
 		}
 
+		// Appends a line as the game does, more than 300 ms after the last change.
 		private static void Append(string line)
 		{
+			Until(() => false, 400);
 			File.AppendAllText(Dir("catches.txt"), line + "\r\n");
 		}
 
@@ -88,7 +90,6 @@ namespace GalbeNo.Tests
 				Append("Щука;2350;Воблер;Озеро;Старый омут;17;06:05;240");
 				Until(() => Text("textBox1").Contains("Щука"));
 				Append("мусор;1;2");
-				Until(() => false, 1200);
 				Append("Окунь;310;Червь;Озеро;Мостки;3;6:40;120");
 				Until(() => Text("textBox2").Contains("Всего поймано:2"));
 				Assert.Matches("^Щука:2350:Воблер:Озеро:Старый омут:17:6-5:240:\\d+-\\d+\r?\nОкунь:310:Червь:Озеро:Мостки:3:6-40:120:\\d+-\\d+\r?\n$", Text("textBox1"));
@@ -129,6 +130,28 @@ namespace GalbeNo.Tests
 				Assert.Matches("^Системное время не совпадает с временем сервера:\\d+-\\d+\r?\n$", Text("textBox1"));
 			}, "TimeServer", "127.0.0.3");
 			listener.Stop();
+		}
+
+		[Fact]
+		public void ExportFillsTheSheet()
+		{
+			Run(() =>
+			{
+				StringWriter output = new StringWriter();
+				Start();
+				Append("Щука;2350;Воблер;Озеро;Старый омут;17;06:05;240");
+				Until(() => Text("textBox1").Contains("Щука"));
+				Append("Окунь;310;Червь;Озеро;Мостки;3;6:40;120");
+				Until(() => Text("textBox1").Contains("Окунь"));
+				Console.SetOut(output);
+				((Button) form.Controls["button3"]).PerformClick();
+				Assert.Matches("^Имя игрока\tИван\t+\nНазвание турнира\tКубок осени\t+\nДата турнира\t13:12:2026\t+\n"
+					+ "Продолжительность турнира\t3:0:0\t+\nВсего поймано\t2\t+\nОбщий вес\t2660\t+\nВремя в игре\t0:0\t+\n\t+\n\t+\n"
+					+ "Название рыбы\tВес рыбы\tНаживка\tБаза\tЛокация\tНомер рыбы в игре\tВремя в игре\tГлубина поимки\tСистемное время\n"
+					+ "Нет связи с сервером времени\t{8}\\d+:\\d+\n"
+					+ "Щука\t2350\tВоблер\tОзеро\tСтарый омут\t17\t6:5\t240\t\\d+:\\d+\n"
+					+ "Окунь\t310\tЧервь\tОзеро\tМостки\t3\t6:40\t120\t\\d+:\\d+\n$", output.ToString().Replace("\r", ""));
+			}, "TimeServer", "127.0.0.2");
 		}
 	}
 }
