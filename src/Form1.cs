@@ -96,14 +96,14 @@ namespace proga
 			{
 				// A failed GetTime may have written part of ft; the header then holds 0.
 				Marshal.Copy(new byte[16], 0, (IntPtr) ft, 16);
-				strwar = strwar + "Нет связи с сервером времени:" + (*(ushort*)((byte*)starttime + 8)).ToString() + "-" + (*(ushort*)((byte*)starttime + 10)).ToString() + Environment.NewLine;
+				warn("Нет связи с сервером времени", starttime);
 			}
 			else 
 			{
 				Module1.GetLocalTime(systime);
 				if (minus(systime, ft, restime) == 0 && minus(ft, systime, restime) == 0) 
 				{
-					strwar = strwar + "Системное время не совпадает с временем сервера:" + (*(ushort*)((byte*)systime + 8)).ToString() + "-" + (*(ushort*)((byte*)systime + 10)).ToString() + Environment.NewLine;
+					warn("Системное время не совпадает с временем сервера", systime);
 				}
 			}
 			pris(oldsystime, starttime);
@@ -143,6 +143,13 @@ namespace proga
 			byte[] bytes;
 			bytes = global::System.Text.Encoding.Default.GetBytes(s);
 			Marshal.Copy(bytes, 0, (IntPtr) to, Math.Min(bytes.Length, max));
+		}
+		/// <summary>
+		/// Adds a warning line, text:h-m with the hour and minute of t, for timer1 to show.
+		/// </summary>
+		private void warn(string text, _SYSTEMTIME* t)
+		{
+			strwar = strwar + text + ":" + (*(ushort*)((byte*)t + 8)).ToString() + "-" + (*(ushort*)((byte*)t + 10)).ToString() + Environment.NewLine;
 		}
 		/// <summary>
 		/// Must run after path and filename are set, since the watcher copies them when it is
@@ -389,7 +396,7 @@ namespace proga
 			{
 				if (minus(systime, oldsystime, restime) == 0) 
 				{
-					strwar = strwar + "Системное время было изменено:" + (*(ushort*)((byte*)systime + 8)).ToString() + "-" + (*(ushort*)((byte*)systime + 10)).ToString() + Environment.NewLine;
+					warn("Системное время было изменено", systime);
 				}
 				pris(oldsystime, systime);
 			}
