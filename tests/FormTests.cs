@@ -86,11 +86,19 @@ namespace GalbeNo.Tests
 		{
 			Run(() =>
 			{
+				EventHandler write = null;
+				// The game writes again while the tick that read the first catch is still showing it.
+				write = (sender, e) =>
+				{
+					form.Controls["textBox1"].TextChanged -= write;
+					Thread.Sleep(400);
+					File.AppendAllText(Dir("catches.txt"), "Окунь;310;Червь;Озеро;Мостки;3;6:40;120\r\n");
+					Thread.Sleep(500);
+				};
 				Start();
-				Append("Щука;2350;Воблер;Озеро;Старый омут;17;06:05;240");
-				Until(() => Text("textBox1").Contains("Щука"));
+				form.Controls["textBox1"].TextChanged += write;
 				Append("мусор;1;2");
-				Append("Окунь;310;Червь;Озеро;Мостки;3;6:40;120");
+				Append("Щука;2350;Воблер;Озеро;Старый омут;17;06:05;240");
 				Until(() => Text("textBox2").Contains("Всего поймано:2"));
 				Assert.Matches("^Щука:2350:Воблер:Озеро:Старый омут:17:6-5:240:\\d+-\\d+\r?\nОкунь:310:Червь:Озеро:Мостки:3:6-40:120:\\d+-\\d+\r?\n$", Text("textBox1"));
 				Assert.Contains("Всего поймано:2" + Environment.NewLine + "Общий вес: 2660", Text("textBox2"));
