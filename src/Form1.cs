@@ -705,6 +705,17 @@ namespace proga
 			{
 				return 1;
 			}
+			finally
+			{
+				if (strReader != null) 
+				{
+					strReader.Close();
+				}
+				if (tcpClient != null) 
+				{
+					tcpClient.Close();
+				}
+			}
 		return 0;
 		}
 		/// <summary>
