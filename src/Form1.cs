@@ -162,7 +162,7 @@ namespace proga
 			// Watches only the game file through Filter. Created shares the change handler, so
 			// recreating the file counts as a write. LastAccess stays out: under Mono any read of
 			// the file, readfile's own included, would raise Changed.
-			watcher.NotifyFilter = (global::System.IO.NotifyFilters) (global::System.IO.NotifyFilters.FileName | global::System.IO.NotifyFilters.DirectoryName | global::System.IO.NotifyFilters.LastWrite);
+			watcher.NotifyFilter = global::System.IO.NotifyFilters.FileName | global::System.IO.NotifyFilters.DirectoryName | global::System.IO.NotifyFilters.LastWrite;
 			watcher.Filter = filename;
 			watcher.Changed += OnChanged;
 			watcher.Created += OnChanged;
@@ -223,12 +223,12 @@ namespace proga
 		{
 			global::System.ComponentModel.ComponentResourceManager value = null;
 			components = new global::System.ComponentModel.Container();
-			value = (global::System.ComponentModel.ComponentResourceManager) new global::System.ComponentModel.ComponentResourceManager(typeof(global::proga.Form1));
-			timer1 = (Timer) new Timer(components);
-			textBox1 = (TextBox) new TextBox();
-			timer2 = (Timer) new Timer(components);
-			textBox2 = (TextBox) new TextBox();
-			button3 = (Button) new Button();
+			value = new global::System.ComponentModel.ComponentResourceManager(typeof(global::proga.Form1));
+			timer1 = new Timer(components);
+			textBox1 = new TextBox();
+			timer2 = new Timer(components);
+			textBox2 = new TextBox();
+			button3 = new Button();
 			base.SuspendLayout();
 			timer1.Interval = 1000;
 			timer1.Tick += timer1_Tick;
@@ -262,9 +262,9 @@ namespace proga
 			base.AutoScaleDimensions = new global::System.Drawing.SizeF(6f, 13f);
 			base.AutoScaleMode = global::System.Windows.Forms.AutoScaleMode.Font;
 			base.ClientSize = new global::System.Drawing.Size(642, 543);
-			base.Controls.Add((Control) button3);
-			base.Controls.Add((Control) textBox2);
-			base.Controls.Add((Control) textBox1);
+			base.Controls.Add(button3);
+			base.Controls.Add(textBox2);
+			base.Controls.Add(textBox1);
 			base.Icon = (global::System.Drawing.Icon) value.GetObject("$this.Icon");
 			base.MaximizeBox = false;
 			base.MaximumSize = new global::System.Drawing.Size(650, 570);
@@ -459,8 +459,8 @@ namespace proga
 			for (i = 0; i < 30; i++) 
 			{
 				*((sbyte*)sb + 1 + i) += (sbyte) (*(sbyte*)sb * 75);
-				*((sbyte*)sb + 100 + i) += (sbyte) 11;
-				*((sbyte*)sb + 70 + i) += (sbyte) 11;
+				*((sbyte*)sb + 100 + i) += 11;
+				*((sbyte*)sb + 70 + i) += 11;
 				*((sbyte*)sb + 40 + i) += (sbyte) (*(sbyte*)sb * 111);
 			}
 			*(int*)((byte*)sb + 140) += *(sbyte*)sb;
@@ -555,7 +555,7 @@ namespace proga
 			i1 = i1 / 60;
 			minutes = (int) (i1 % 60);
 			i1 = i1 / 60;
-			SetCell(objSheet, "B7", ((int) i1).ToString() + ":" + minutes.ToString());
+			SetCell(objSheet, "B7", i1.ToString() + ":" + minutes.ToString());
 			SetBold(objSheet, "A1:A7");
 			SetCell(objSheet, "A10", "Название рыбы");
 			SetCell(objSheet, "B10", "Вес рыбы");
@@ -722,7 +722,7 @@ namespace proga
 		/// Managed components are disposed only when called from Dispose(true). The base class is
 		/// always called.
 		/// </summary>
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected override void Dispose(bool disposing)
 		{
 			if (disposing)
 			{
