@@ -212,16 +212,12 @@ namespace proga
 		{
 			if (components != null)
 			{
-				global::System.IDisposable idisposable = components;
-				if (idisposable != null)
-				{
-					idisposable.Dispose();
-				}
+				components.Dispose();
 			}
 		}
 		private void InitializeComponent()
 		{
-			global::System.ComponentModel.ComponentResourceManager value = null;
+			global::System.ComponentModel.ComponentResourceManager value;
 			components = new global::System.ComponentModel.Container();
 			value = new global::System.ComponentModel.ComponentResourceManager(typeof(global::proga.Form1));
 			timer1 = new Timer(components);
@@ -677,9 +673,6 @@ namespace proga
 			char[] charSeparators2;
 			string[] elements;
 			strReader = null;
-			tmp = null;
-			elements = null;
-			charSeparators2 = charSeparators1 = null;
 			try
 			{
 				tcpClient = new System.Net.Sockets.TcpClient(global::System.Configuration.ConfigurationManager.AppSettings["TimeServer"], 13);
