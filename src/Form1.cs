@@ -22,7 +22,7 @@ namespace proga
 		private string strwar;
 		private int i;
 		private int mas;
-		private int p;
+		private int linesRead;
 		private int cnt;
 		private uint tstart;
 		private uint tstart2;
@@ -217,9 +217,9 @@ namespace proga
 		}
 		private void InitializeComponent()
 		{
-			global::System.ComponentModel.ComponentResourceManager value;
+			global::System.ComponentModel.ComponentResourceManager resources;
 			components = new global::System.ComponentModel.Container();
-			value = new global::System.ComponentModel.ComponentResourceManager(typeof(global::proga.Form1));
+			resources = new global::System.ComponentModel.ComponentResourceManager(typeof(global::proga.Form1));
 			timer1 = new Timer(components);
 			textBox1 = new TextBox();
 			timer2 = new Timer(components);
@@ -261,7 +261,7 @@ namespace proga
 			base.Controls.Add(button3);
 			base.Controls.Add(textBox2);
 			base.Controls.Add(textBox1);
-			base.Icon = (global::System.Drawing.Icon) value.GetObject("$this.Icon");
+			base.Icon = (global::System.Drawing.Icon) resources.GetObject("$this.Icon");
 			base.MaximizeBox = false;
 			base.MaximumSize = new global::System.Drawing.Size(650, 570);
 			base.MinimumSize = new global::System.Drawing.Size(650, 570);
@@ -332,14 +332,14 @@ namespace proga
 			textBox2.Text = textBox2.Text + "Всего поймано:" + cnt.ToString() + Environment.NewLine + "Общий вес: " + mas.ToString() + Environment.NewLine + Environment.NewLine + "Общее время в игре: " + (*(ushort*)((byte*)time + 8)).ToString() + ":" + (*(ushort*)((byte*)time + 10)).ToString() + ":" + (*(ushort*)((byte*)time + 12)).ToString();
 		}
 		/// <summary>
-		/// Reads the lines added to the game file since the last call (p counts the lines read).
+		/// Reads the lines added to the game file since the last call, counted by linesRead.
 		/// Each catch goes into str as a line of the upper box and into fs as an encoded record.
 		/// </summary>
 		private void readfile()
 		{
 			string line;
-			string[] f;
-			string[] gt;
+			string[] fields;
+			string[] gameTime;
 			byte[] bytes;
 			int n;
 			int weight;
@@ -350,26 +350,26 @@ namespace proga
 			for (n = 0; (line = sr.ReadLine()) != null; n++) 
 			{
 				// name;weight;bait;base;location;number;hh:mm;depth, anything else is not a catch.
-				f = line.Split(';');
-				if (n < p || f.Length != 8) 
+				fields = line.Split(';');
+				if (n < linesRead || fields.Length != 8) 
 				{
 					continue;
 				}
-				gt = f[6].Split(':');
-				weight = global::System.Convert.ToInt32(f[1]);
+				gameTime = fields[6].Split(':');
+				weight = global::System.Convert.ToInt32(fields[1]);
 				Marshal.Copy(new byte[160], 0, (IntPtr) sb, 160);
-				ansi(f[0], (byte*)sb + 1, 29);
-				ansi(f[2], (byte*)sb + 40, 29);
-				ansi(f[3], (byte*)sb + 70, 29);
-				ansi(f[4], (byte*)sb + 100, 29);
+				ansi(fields[0], (byte*)sb + 1, 29);
+				ansi(fields[2], (byte*)sb + 40, 29);
+				ansi(fields[3], (byte*)sb + 70, 29);
+				ansi(fields[4], (byte*)sb + 100, 29);
 				*(double*)((byte*)sb + 32) = weight;
-				*(int*)((byte*)sb + 132) = global::System.Convert.ToInt32(f[5]);
-				*(int*)((byte*)sb + 136) = global::System.Convert.ToInt32(f[7]);
-				*(int*)((byte*)sb + 140) = global::System.Convert.ToInt32(gt[0]);
-				*(int*)((byte*)sb + 144) = global::System.Convert.ToInt32(gt[1]);
+				*(int*)((byte*)sb + 132) = global::System.Convert.ToInt32(fields[5]);
+				*(int*)((byte*)sb + 136) = global::System.Convert.ToInt32(fields[7]);
+				*(int*)((byte*)sb + 140) = global::System.Convert.ToInt32(gameTime[0]);
+				*(int*)((byte*)sb + 144) = global::System.Convert.ToInt32(gameTime[1]);
 				*(int*)((byte*)sb + 148) = *(ushort*)((byte*)systime + 8);
 				*(int*)((byte*)sb + 152) = *(ushort*)((byte*)systime + 10);
-				str = str + f[0] + ":" + weight.ToString() + ":" + f[2] + ":" + f[3] + ":" + f[4] + ":" + (*(int*)((byte*)sb + 132)).ToString() + ":" + (*(int*)((byte*)sb + 140)).ToString() + "-" + (*(int*)((byte*)sb + 144)).ToString() + ":" + (*(int*)((byte*)sb + 136)).ToString() + ":" + (*(int*)((byte*)sb + 148)).ToString() + "-" + (*(int*)((byte*)sb + 152)).ToString() + Environment.NewLine;
+				str = str + fields[0] + ":" + weight.ToString() + ":" + fields[2] + ":" + fields[3] + ":" + fields[4] + ":" + (*(int*)((byte*)sb + 132)).ToString() + ":" + (*(int*)((byte*)sb + 140)).ToString() + "-" + (*(int*)((byte*)sb + 144)).ToString() + ":" + (*(int*)((byte*)sb + 136)).ToString() + ":" + (*(int*)((byte*)sb + 148)).ToString() + "-" + (*(int*)((byte*)sb + 152)).ToString() + Environment.NewLine;
 				cnt = cnt + 1;
 				mas = mas + weight;
 				shif();
@@ -378,7 +378,7 @@ namespace proga
 				fs.Write(bytes, 0, 160);
 				fs.Flush();
 			}
-			p = n;
+			linesRead = n;
 			sr.Close();
 		}
 		/// <summary>
@@ -514,15 +514,15 @@ namespace proga
 			object objCells;
 			object objRange;
 			string[] lines;
-			string[] trt;
-			string[] lokalis;
-			char[] charSeparators;
-			char[] sait;
-			string[] spit;
+			string[] fields;
+			string[] warningTime;
+			char[] colonSeparators;
+			char[] dashSeparators;
+			string[] hourMinute;
 			string row;
 			int i;
 			int minutes;
-			uint i1;
+			uint elapsed;
 			// Starts Excel on Windows; under Mono it finds a class with this ProgId beside the program.
 			objAppl = global::Microsoft.VisualBasic.Interaction.CreateObject("Excel.Application", "");
 			visibleArgs = new object[] { 1 };
@@ -547,11 +547,11 @@ namespace proga
 			SetCell(objSheet, "B5", global::System.Convert.ToString(cnt));
 			SetCell(objSheet, "B6", global::System.Convert.ToString(mas));
 			// Play time as h:mm, computed the same way as in timer1_Tick.
-			i1 = (Module1.GetTickCount() - tstart) / 1000;
-			i1 = i1 / 60;
-			minutes = (int) (i1 % 60);
-			i1 = i1 / 60;
-			SetCell(objSheet, "B7", i1.ToString() + ":" + minutes.ToString());
+			elapsed = (Module1.GetTickCount() - tstart) / 1000;
+			elapsed = elapsed / 60;
+			minutes = (int) (elapsed % 60);
+			elapsed = elapsed / 60;
+			SetCell(objSheet, "B7", elapsed.ToString() + ":" + minutes.ToString());
 			SetBold(objSheet, "A1:A7");
 			SetCell(objSheet, "A10", "Название рыбы");
 			SetCell(objSheet, "B10", "Вес рыбы");
@@ -564,8 +564,8 @@ namespace proga
 			SetCell(objSheet, "I10", "Системное время");
 			SetBold(objSheet, "A10:I10");
 			
-			charSeparators = new char[] { ':' };
-			sait = new char[] { '-' };
+			colonSeparators = new char[] { ':' };
+			dashSeparators = new char[] { '-' };
 
 			// Each catch line in textBox1 is one export row. The last element is skipped because
 			// the text ends with a newline, which leaves an empty final piece.
@@ -574,35 +574,35 @@ namespace proga
 			{
 				// Lines with 9 colon-separated fields are catches. Lines with 2 fields are a name
 				// plus a timestamp that goes to column I. Any other line is skipped.
-				trt = lines[i].Split(charSeparators, StringSplitOptions.RemoveEmptyEntries);
-				if (trt.Length != 9 && trt.Length != 2) 
+				fields = lines[i].Split(colonSeparators, StringSplitOptions.RemoveEmptyEntries);
+				if (fields.Length != 9 && fields.Length != 2) 
 				{
 					continue;
 				}
 				// The row follows the line index, so skipped lines leave blank rows in the sheet
 				// starting at row 11.
 				row = global::System.Convert.ToString(i + 11);
-				SetCell(objSheet, "A" + row, trt[0]);
-				if (trt.Length == 2) 
+				SetCell(objSheet, "A" + row, fields[0]);
+				if (fields.Length == 2) 
 				{
 					// The time parts in the text use '-' instead of ':' so they do not split the
-					// line. Here they are rejoined with ':'. A part without '-' makes lokalis[1]
+					// line. Here they are rejoined with ':'. A part without '-' makes warningTime[1]
 					// throw.
-					lokalis = trt[1].Split(sait, StringSplitOptions.None);
-					SetCell(objSheet, "I" + row, lokalis[0] + ":" + lokalis[1]);
+					warningTime = fields[1].Split(dashSeparators, StringSplitOptions.None);
+					SetCell(objSheet, "I" + row, warningTime[0] + ":" + warningTime[1]);
 				}
 				else 
 				{
-					SetCell(objSheet, "B" + row, trt[1]);
-					SetCell(objSheet, "C" + row, trt[2]);
-					SetCell(objSheet, "D" + row, trt[3]);
-					SetCell(objSheet, "E" + row, trt[4]);
-					SetCell(objSheet, "F" + row, trt[5]);
-					spit = trt[6].Split(sait, StringSplitOptions.None);
-					SetCell(objSheet, "G" + row, spit[0] + ":" + spit[1]);
-					SetCell(objSheet, "H" + row, trt[7]);
-					spit = trt[8].Split(sait, StringSplitOptions.None);
-					SetCell(objSheet, "I" + row, spit[0] + ":" + spit[1]);
+					SetCell(objSheet, "B" + row, fields[1]);
+					SetCell(objSheet, "C" + row, fields[2]);
+					SetCell(objSheet, "D" + row, fields[3]);
+					SetCell(objSheet, "E" + row, fields[4]);
+					SetCell(objSheet, "F" + row, fields[5]);
+					hourMinute = fields[6].Split(dashSeparators, StringSplitOptions.None);
+					SetCell(objSheet, "G" + row, hourMinute[0] + ":" + hourMinute[1]);
+					SetCell(objSheet, "H" + row, fields[7]);
+					hourMinute = fields[8].Split(dashSeparators, StringSplitOptions.None);
+					SetCell(objSheet, "I" + row, hourMinute[0] + ":" + hourMinute[1]);
 				}
 			}
 			objCells = objSheet.GetType().InvokeMember("Cells", BindingFlags.GetProperty, null, objSheet, null);
@@ -634,10 +634,10 @@ namespace proga
 		}
 		private void Form1_Cancel(object sender, global::System.ComponentModel.CancelEventArgs e)
 		{
-			DialogResult yes;
+			DialogResult answer;
 			// Closing the form asks for confirmation, and any answer other than Yes keeps it open.
-			yes = MessageBox.Show(this, "Закрыть программу", "GalbeNo", MessageBoxButtons.YesNo);
-			if (yes == DialogResult.Yes) 
+			answer = MessageBox.Show(this, "Закрыть программу", "GalbeNo", MessageBoxButtons.YesNo);
+			if (answer == DialogResult.Yes) 
 			{
 				e.Cancel = false;
 			}
@@ -668,23 +668,23 @@ namespace proga
 		{
 			System.Net.Sockets.TcpClient tcpClient = null;
 			StreamReader strReader;
-			string tmp;
-			char[] charSeparators1;
-			char[] charSeparators2;
+			string reply;
+			char[] spaceSeparators;
+			char[] colonSeparators;
 			string[] elements;
 			strReader = null;
 			try
 			{
 				tcpClient = new System.Net.Sockets.TcpClient(global::System.Configuration.ConfigurationManager.AppSettings["TimeServer"], 13);
 				strReader = new StreamReader(tcpClient.GetStream());
-				tmp = strReader.ReadToEnd();
-				charSeparators1 = new char[] { ' ' };
+				reply = strReader.ReadToEnd();
+				spaceSeparators = new char[] { ' ' };
 
 				// Expects a space-separated reply whose third field is hh:mm:ss.
-				elements = tmp.Split(charSeparators1, StringSplitOptions.None);
-				charSeparators2 = new char[] { ':' };
+				elements = reply.Split(spaceSeparators, StringSplitOptions.None);
+				colonSeparators = new char[] { ':' };
 
-				elements = elements[2].Split(charSeparators2, StringSplitOptions.None);
+				elements = elements[2].Split(colonSeparators, StringSplitOptions.None);
 				*(short*)((byte*)time + 8) = (short) global::System.Convert.ToInt32(elements[0]);
 				*(short*)((byte*)time + 10) = (short) global::System.Convert.ToInt32(elements[1]);
 				*(short*)((byte*)time + 12) = (short) global::System.Convert.ToInt32(elements[2]);
