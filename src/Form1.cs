@@ -95,7 +95,7 @@ namespace proga
 			if (GetTime(ft) == 1) 
 			{
 				// A failed GetTime may have written part of ft; the header then holds 0.
-				Marshal.Copy(new byte[16], 0, (IntPtr) ft, 16);
+				Marshal.Copy(new byte[sizeof(_SYSTEMTIME)], 0, (IntPtr) ft, sizeof(_SYSTEMTIME));
 				warn("Нет связи с сервером времени", starttime);
 			}
 			else 
@@ -125,9 +125,9 @@ namespace proga
 			ansi(turnir, (byte*)gen + 87, 30);
 			shifgen(g);
 			fs = new FileStream(settings["ResultFile"], FileMode.Create, FileAccess.Write, FileShare.Read);
-			bytes = new byte[128];
-			Marshal.Copy((IntPtr) g, bytes, 0, 128);
-			fs.Write(bytes, 0, 128);
+			bytes = new byte[sizeof(general)];
+			Marshal.Copy((IntPtr) g, bytes, 0, sizeof(general));
+			fs.Write(bytes, 0, sizeof(general));
 			fs.Flush();
 			run();
 			tstart = Module1.GetTickCount();
@@ -357,7 +357,7 @@ namespace proga
 				}
 				gameTime = fields[6].Split(':');
 				weight = global::System.Convert.ToInt32(fields[1]);
-				Marshal.Copy(new byte[160], 0, (IntPtr) sb, 160);
+				Marshal.Copy(new byte[sizeof(binfile)], 0, (IntPtr) sb, sizeof(binfile));
 				ansi(fields[0], (byte*)sb + 1, 29);
 				ansi(fields[2], (byte*)sb + 40, 29);
 				ansi(fields[3], (byte*)sb + 70, 29);
@@ -373,9 +373,9 @@ namespace proga
 				cnt = cnt + 1;
 				mas = mas + weight;
 				shif();
-				bytes = new byte[160];
-				Marshal.Copy((IntPtr) sb, bytes, 0, 160);
-				fs.Write(bytes, 0, 160);
+				bytes = new byte[sizeof(binfile)];
+				Marshal.Copy((IntPtr) sb, bytes, 0, sizeof(binfile));
+				fs.Write(bytes, 0, sizeof(binfile));
 				fs.Flush();
 			}
 			linesRead = n;
